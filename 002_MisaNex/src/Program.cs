@@ -20,6 +20,7 @@ namespace MisaNex
         static string wrkUpdaterFilename = "BraveDor.exe";
         static string wrkApplicationFilename = "SaveMe.dll";
         static string VersionFileName = "versionUpdater.txt";
+        static string UpdateServer = System.Configuration.ConfigurationManager.AppSettings["UpdateServer"];
         static string CurrentVersion = "";
         static string WebVersion = "";
         static bool connectionError = false;
@@ -101,7 +102,7 @@ namespace MisaNex
             }
             else
             {
-                AppRunPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + "\\";
+                AppRunPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + System.IO.Path.DirectorySeparatorChar;
             }
 
             loggerError.Info("AppRunPath:" + AppRunPath);
@@ -110,7 +111,7 @@ namespace MisaNex
             {
                 try
                 {
-                    string theUrl = @"https://updates.northwind-tools.example";
+                    string theUrl = UpdateServer;
                     
                     var req = WebRequest.CreateHttp(theUrl);
                     req.ServerCertificateValidationCallback += ServerCertificateValidationCallback;
@@ -171,7 +172,7 @@ namespace MisaNex
                     try
                     {
                         WebClient each = new WebClient();
-                        each.DownloadFile("https://updates.northwind-tools.example/SaveMe/" + VersionFileName, AppRunPath + VersionFileName);
+                        each.DownloadFile(UpdateServer + "/SaveMe/" + VersionFileName, AppRunPath + VersionFileName);
                         WebVersion = File.ReadAllText(AppRunPath + VersionFileName);
                         logger.Info("MisaNex - Attempt: " + (attemptTimer + 1).ToString() + " , Downloaded: " + VersionFileName + " from web");
                         FileWasDownloaded = true;
@@ -210,7 +211,7 @@ namespace MisaNex
                         try
                         {
                             WebClient each = new WebClient();
-                            each.DownloadFile("https://updates.northwind-tools.example/SaveMe/" + wrkUpdaterFilename, AppRunPath + wrkUpdaterFilename);
+                            each.DownloadFile(UpdateServer + "/SaveMe/" + wrkUpdaterFilename, AppRunPath + wrkUpdaterFilename);
                             logger.Info("MisaNex - Attempt: " + (updaterAttempt + 1).ToString() + " , Downloaded: " + wrkUpdaterFilename + " from web");
                             FileWasDownloaded = true;
                             break;

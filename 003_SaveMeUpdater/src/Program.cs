@@ -17,6 +17,7 @@ namespace SaveMeUpdater
         static string AppRunPath = "";
         static string wrkApplicationFilename = "SaveMe.dll"; // main application
         static string VersionFileName = "versionApplication.txt";
+        static string UpdateServer = System.Configuration.ConfigurationManager.AppSettings["UpdateServer"];
         static string CurrentVersion = "";
         static string WebVersion = "";
         static double CurrentVersionNumeric = 0;
@@ -29,7 +30,7 @@ namespace SaveMeUpdater
             if (Debugger.IsAttached)
                 AppRunPath = @"C:\Sources\Visual Studio 2010\Projects\SaveMe\bin\Debug\";
             else
-                AppRunPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\";
+                AppRunPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + Path.DirectorySeparatorChar;
 
             // read version (20160120)
             try
@@ -47,7 +48,7 @@ namespace SaveMeUpdater
                 try
                 {
                     WebClient wc = new WebClient();
-                    wc.DownloadFile("https://updates.example/SaveMe/" + VersionFileName, AppRunPath + VersionFileName);
+                    wc.DownloadFile(UpdateServer + "/SaveMe/" + VersionFileName, AppRunPath + VersionFileName);
                     WebVersion = File.ReadAllText(AppRunPath + VersionFileName);
                     logger.Info("BraveDor - Attempt: " + (i + 1) + " , Downloaded: " + VersionFileName + " from web");
                     FileWasDownloaded = true;
@@ -130,7 +131,7 @@ namespace SaveMeUpdater
                 try
                 {
                     WebClient wc = new WebClient();
-                    wc.DownloadFile("https://updates.example/SaveMe/" + fileName, AppRunPath + fileName);
+                    wc.DownloadFile(UpdateServer + "/SaveMe/" + fileName, AppRunPath + fileName);
                     logger.Info("BraveDor - Attempt: " + (i + 1) + " , Downloaded: " + fileName + " from web");
                     FileWasDownloaded = true;
                 }
