@@ -29,7 +29,7 @@ sealed class Chain : IDisposable
             try { new TcpClient("127.0.0.1", port).Close(); return; }
             catch (SocketException) { Thread.Sleep(100); }
         }
-        Assert.True(false, "the update server did not start");
+        Assert.Fail("the update server did not start");
     }
 
     public int Run(string file, string arguments)
