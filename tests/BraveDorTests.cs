@@ -15,6 +15,13 @@ public class BraveDorTests
     {
         using (var chain = Installed())
         {
+            string served = Path.Combine(chain.Server, "SaveMe.dll");
+            File.Move(served, served + ".off");
+            chain.Run("mono", "BraveDor.exe");
+            Assert.Contains("Cannot download SaveMe.dll from the internet", chain.Log("error.log"));
+            Assert.Equal("", chain.Log("versionApplication.txt"));
+            File.Move(served + ".off", served);
+
             Assert.Equal(0, chain.Run("mono", "BraveDor.exe"));
             Assert.Equal(File.ReadAllBytes(Path.Combine(chain.Server, "SaveMe.dll")), File.ReadAllBytes(Path.Combine(chain.App, "SaveMe.dll")));
             Assert.True(chain.WaitFor("launched.log", "adxregistrator.exe /install=SaveMe.dll /privileges=user"));

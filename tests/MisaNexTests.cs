@@ -14,16 +14,41 @@ public class MisaNexTests
         }
     }
 
-    [Fact]
-    public void DownloadsAnUnsignedBraveDorButDoesNotStartIt()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DownloadsAnUnsignedOrAlteredBraveDorButDoesNotStartIt(bool altered)
     {
         using (var chain = new Chain())
         {
-            File.Copy(Chain.UnsignedBraveDor, Path.Combine(chain.Server, "BraveDor.exe"), true);
+            string served = Path.Combine(chain.Server, "BraveDor.exe");
+            byte[] bytes = File.ReadAllBytes(altered ? served : Chain.UnsignedBraveDor);
+            if (altered)
+                bytes[bytes.Length / 2] ^= 1;
+            File.WriteAllBytes(served, bytes);
             chain.Run("mono", "MisaNex.exe");
             Assert.Contains("Downloaded: BraveDor.exe from web", chain.Log("full.log"));
             Assert.Contains("MisaNex - BraveDor.exe certificate is not valid !", chain.Log("error.log"));
             Assert.DoesNotContain("BraveDor - ", chain.Log("full.log"));
+        }
+    }
+
+    [Fact]
+    public void FailedUpdateDownloadsKeepTheInstalledVersion()
+    {
+        using (var chain = new Chain())
+        {
+            string version = Path.Combine(chain.Server, "versionUpdater.txt");
+            File.Copy(Chain.UnsignedBraveDor, Path.Combine(chain.App, "BraveDor.exe"));
+            File.Move(version, version + ".off");
+            chain.Run("mono", "MisaNex.exe");
+            Assert.Contains("MisaNex - BraveDor.exe certificate is not valid !", chain.Log("error.log"));
+
+            File.Move(version + ".off", version);
+            File.Delete(Path.Combine(chain.Server, "BraveDor.exe"));
+            chain.Run("mono", "MisaNex.exe");
+            Assert.Contains("Cannot download BraveDor.exe from the internet", chain.Log("error.log"));
+            Assert.Equal("", chain.Log("versionUpdater.txt"));
         }
     }
 

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Mono.Security.Authenticode;
 
 namespace MisaNex
 {
@@ -32,7 +33,7 @@ namespace MisaNex
             try
             {
                 X509Certificate Certificate = new X509Certificate(FilePath);
-                if (Certificate == null)
+                if (Certificate == null || new AuthenticodeDeformatter(FilePath).Reason != 0)
                 {
                     Console.WriteLine("No certificate...");
                     loggerError.Error("SaveMeStarter - No certificate...");
@@ -56,7 +57,7 @@ namespace MisaNex
 
                     String subjectCert = Certificate.GetName().ToString();
                     int beginSubstring = subjectCert.IndexOf("CN=") + 3;
-                    int lengthString = subjectCert.Length;
+                    int lengthString = (subjectCert + ",").IndexOf(",", beginSubstring);
                     subjectCert = subjectCert.Substring(beginSubstring, lengthString - beginSubstring);
                     return subjectCert;
                 }
@@ -172,8 +173,7 @@ namespace MisaNex
                     try
                     {
                         WebClient each = new WebClient();
-                        each.DownloadFile(UpdateServer + "/SaveMe/" + VersionFileName, AppRunPath + VersionFileName);
-                        WebVersion = File.ReadAllText(AppRunPath + VersionFileName);
+                        WebVersion = each.DownloadString(UpdateServer + "/SaveMe/" + VersionFileName);
                         logger.Info("MisaNex - Attempt: " + (attemptTimer + 1).ToString() + " , Downloaded: " + VersionFileName + " from web");
                         FileWasDownloaded = true;
                         break;
@@ -188,6 +188,7 @@ namespace MisaNex
                 if (!FileWasDownloaded)
                 {
                     loggerError.Error("MisaNex - Cannot download " + VersionFileName + " from the internet ");
+                    WebVersion = CurrentVersion;
                 }
 
                 if (Convert.ToDecimal(WebVersion) > Convert.ToDecimal(CurrentVersion) || !File.Exists(AppRunPath + wrkUpdaterFilename))
@@ -213,6 +214,7 @@ namespace MisaNex
                             WebClient each = new WebClient();
                             each.DownloadFile(UpdateServer + "/SaveMe/" + wrkUpdaterFilename, AppRunPath + wrkUpdaterFilename);
                             logger.Info("MisaNex - Attempt: " + (updaterAttempt + 1).ToString() + " , Downloaded: " + wrkUpdaterFilename + " from web");
+                            File.WriteAllText(AppRunPath + VersionFileName, WebVersion);
                             FileWasDownloaded = true;
                             break;
 

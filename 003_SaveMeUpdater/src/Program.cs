@@ -48,15 +48,14 @@ namespace SaveMeUpdater
                 try
                 {
                     WebClient wc = new WebClient();
-                    wc.DownloadFile(UpdateServer + "/SaveMe/" + VersionFileName, AppRunPath + VersionFileName);
-                    WebVersion = File.ReadAllText(AppRunPath + VersionFileName);
+                    WebVersion = wc.DownloadString(UpdateServer + "/SaveMe/" + VersionFileName);
                     logger.Info("BraveDor - Attempt: " + (i + 1) + " , Downloaded: " + VersionFileName + " from web");
                     FileWasDownloaded = true;
                 }
                 catch (Exception ex)
                 {
-                    loggerError.Error("BraveDor - Attempt: " + (i + 1) + " , Cannot download " + VersionFileName + " from the internet. Exiting... " + Environment.NewLine + ex.Message);
-                    return;
+                    loggerError.Error("BraveDor - Attempt: " + (i + 1) + " , Cannot download " + VersionFileName + " from the internet " + Environment.NewLine + ex.Message);
+                    continue;
                 }
                 break;
             }
@@ -75,6 +74,7 @@ namespace SaveMeUpdater
                 // after downloading SaveMe.dll
                 if (FileWasDownloaded)
                 {
+                    File.WriteAllText(AppRunPath + VersionFileName, WebVersion);
                     try
                     {
                         System.Diagnostics.Process process = new System.Diagnostics.Process();
