@@ -4,7 +4,7 @@
 # install folder). Needs the build (dotnet build) first.
 set -e
 top=$(cd "$(dirname "$0")/.." && pwd)
-misanex=$top/002_MisaNex/src/bin/Debug/net48 bravedor=$top/003_SaveMeUpdater/src/bin/Debug/net48
+misanex=$top/MisaNex/bin/Debug/net48 bravedor=$top/SaveMeUpdater/bin/Debug/net48
 recorder=$top/stubs/Recorder/bin/Debug/net48/Recorder.exe
 [ -f "$1/certs/ca.crl" ] || bash "$top/stubs/certs.sh" "$1/certs" > /dev/null 2>&1
 cd "$1" && mkdir -p server/SaveMe app

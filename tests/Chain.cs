@@ -9,7 +9,7 @@ using Xunit;
 sealed class Chain : IDisposable
 {
     public static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    public static readonly string UnsignedBraveDor = Path.Combine(Top, "003_SaveMeUpdater/src/bin/Debug/net48/BraveDor.exe");
+    public static readonly string UnsignedBraveDor = Path.Combine(Top, "SaveMeUpdater/bin/Debug/net48/BraveDor.exe");
     public readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     public readonly string App, Server;
     readonly Process server;
