@@ -16,7 +16,7 @@ namespace MisaNex
         private static Logger loggerError = LogManager.GetLogger("ErrorLog");
         private static Logger logger = LogManager.GetLogger("FullLog");
         static string AppRunPath = "";
-        static string UserProfile = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+        static string ProgramFilesX86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
         static string RunPath = "\\Northwind Tools\\SaveMe\\";
         static string wrkUpdaterFilename = "BraveDor.exe";
         static string wrkApplicationFilename = "SaveMe.dll";
@@ -107,8 +107,8 @@ namespace MisaNex
             }
 
             loggerError.Info("AppRunPath:" + AppRunPath);
-            int attemptTime = 0;
-            while (attemptTime < 5)
+            int connectAttempt = 0;
+            while (connectAttempt < 5)
             {
                 try
                 {
@@ -127,7 +127,7 @@ namespace MisaNex
                 catch (Exception)
                 {
                     connectionError = true;
-                    attemptTime++;
+                    connectAttempt++;
                     continue;
                 }
                 break;
@@ -167,23 +167,23 @@ namespace MisaNex
                 }
 
                 FileWasDownloaded = false;
-                int attemptTimer = 0;
-                while (attemptTimer < 10)
+                int versionAttempt = 0;
+                while (versionAttempt < 10)
                 {
                     try
                     {
-                        WebClient each = new WebClient();
-                        WebVersion = each.DownloadString(UpdateServer + "/SaveMe/" + VersionFileName);
-                        logger.Info("MisaNex - Attempt: " + (attemptTimer + 1).ToString() + " , Downloaded: " + VersionFileName + " from web");
+                        WebClient wc = new WebClient();
+                        WebVersion = wc.DownloadString(UpdateServer + "/SaveMe/" + VersionFileName);
+                        logger.Info("MisaNex - Attempt: " + (versionAttempt + 1).ToString() + " , Downloaded: " + VersionFileName + " from web");
                         FileWasDownloaded = true;
                         break;
 
                     }
                     catch (Exception Error)
                     {
-                        loggerError.Error("MisaNex - Attempt: " + (attemptTimer + 1).ToString() + " , Cannot download " + VersionFileName + " from the internet " + Environment.NewLine + Error.Message);
+                        loggerError.Error("MisaNex - Attempt: " + (versionAttempt + 1).ToString() + " , Cannot download " + VersionFileName + " from the internet " + Environment.NewLine + Error.Message);
                     }
-                    attemptTimer ++;
+                    versionAttempt ++;
                 }
                 if (!FileWasDownloaded)
                 {
@@ -211,8 +211,8 @@ namespace MisaNex
                     {
                         try
                         {
-                            WebClient each = new WebClient();
-                            each.DownloadFile(UpdateServer + "/SaveMe/" + wrkUpdaterFilename, AppRunPath + wrkUpdaterFilename);
+                            WebClient wc = new WebClient();
+                            wc.DownloadFile(UpdateServer + "/SaveMe/" + wrkUpdaterFilename, AppRunPath + wrkUpdaterFilename);
                             logger.Info("MisaNex - Attempt: " + (updaterAttempt + 1).ToString() + " , Downloaded: " + wrkUpdaterFilename + " from web");
                             File.WriteAllText(AppRunPath + VersionFileName, WebVersion);
                             FileWasDownloaded = true;
