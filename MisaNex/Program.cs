@@ -112,12 +112,10 @@ namespace MisaNex
             {
                 try
                 {
-                    string theUrl = UpdateServer;
-                    
-                    var req = WebRequest.CreateHttp(theUrl);
+                    var req = WebRequest.CreateHttp(UpdateServer);
                     req.ServerCertificateValidationCallback += ServerCertificateValidationCallback;
 
-                    using (var resp = (HttpWebResponse)req.GetResponse())
+                    using (var resp = req.GetResponse())
                     {
 
                     }
@@ -137,7 +135,7 @@ namespace MisaNex
             {
             if (connectionError)
             {
-                if (File.Exists(AppRunPath + "SaveMe.dll"))
+                if (File.Exists(AppRunPath + wrkApplicationFilename))
                 {
                     loggerError.Error("SaveMeStarter - SaveMe will start without checking for updates due to a connection problem ! ");
                     string certificateSubject = ReturnFileCertCommonName(AppRunPath + wrkApplicationFilename).ToLower();

@@ -69,7 +69,7 @@ namespace SaveMeUpdater
             // has anything changed? 
             if (Convert.ToDouble(WebVersion) > Convert.ToDouble(CurrentVersion) || !File.Exists(AppRunPath + wrkApplicationFilename))
             {
-                DownloadUpdateFile("SaveMe.dll");
+                DownloadUpdateFile(wrkApplicationFilename);
 
                 // after downloading SaveMe.dll
                 if (FileWasDownloaded)
